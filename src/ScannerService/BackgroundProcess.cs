@@ -13,9 +13,6 @@ using Velneto.LorsaTix.OS;
 using Velneto.LorsaTix.OS.Xml;
 using Velneto.LorsaTix.OS.Lexicon;
 using Velneto.LorsaTix.OS.Logging;
-#if !MACOSX
-using Velneto.LorsaTix.OS.Management;
-#endif
 
 namespace Velneto.LorsaTix.ScannerService
 {

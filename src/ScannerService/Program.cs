@@ -446,10 +446,10 @@ namespace Velneto.LorsaTix.ScannerService
                 ProcessSessionId = currentProcess.SessionId;
                 try
                 {
-                    // MainModule can throw, for example across 32/64-bit boundaries. The path is
-                    // needed by install, relaunch and usage, so the failure is rethrown and the
-                    // run ends with -1.
-                    ProcessFileName = currentProcess.MainModule.FileName;
+                    // The program's own assembly, not the process's main module, which under Mono
+                    // is the runtime. The path is needed by install, relaunch and usage, so a
+                    // failure is rethrown and the run ends with -1.
+                    ProcessFileName = typeof(Program).Assembly.Location;
                 }
                 catch
                 {

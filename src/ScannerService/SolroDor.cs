@@ -10,8 +10,6 @@ using System.Windows.Forms;
 using System.Resources;
 using Velneto.LorsaTix.OS;
 using Velneto.LorsaTix.OS.Logging;
-using Velneto.LorsaTix.OS.Platform;
-using Velneto.LorsaTix.OS.Scanning;
 
 namespace Velneto.LorsaTix.ScannerService
 {

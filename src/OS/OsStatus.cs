@@ -1,0 +1,16 @@
+namespace Velneto.LorsaTix.OS
+{
+   public class OsStatus
+   {
+      public enum OsSts
+      {
+         Success = 0,
+         Fail,
+         Timeout,
+         ProcessExited,
+         Cancel,
+         NoData,
+         Busy
+      }
+   }
+}

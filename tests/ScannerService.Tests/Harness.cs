@@ -1,0 +1,149 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Velneto.LorsaTix.OS;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Velneto.LorsaTix.ScannerService.Tests
+{
+    /// <summary>Runs the built program from a fresh install folder and reads its shared log.</summary>
+    public static class Harness
+    {
+        public static readonly string Root = Path.Combine(Path.GetTempPath(), "solrodor-tests");
+        static readonly string BinDir = AppDomain.CurrentDomain.BaseDirectory;
+
+        public static string CommonDir { get { return OsCfg.GetLegacyRootCommonDirectory(); } }
+        public static string ConstIni { get { return Path.Combine(CommonDir, "const.ini"); } }
+        public static string LogFile { get { return Path.Combine(CommonDir, "logs", "solrodor.log"); } }
+
+        public static string RepoDir
+        {
+            get
+            {
+                string dir = BinDir;
+                while (!Directory.Exists(Path.Combine(dir, "stubs")))
+                    dir = Path.GetDirectoryName(dir);
+                return dir;
+            }
+        }
+
+        /// <summary>A folder under the brand's folder holding the program and, if wanted, the device stand-in.</summary>
+        public static string NewInstall(bool withDevice = true)
+        {
+            string dir = Path.Combine(Root, Guid.NewGuid().ToString("N").Substring(0, 8), OsCfg.MfgDir, "solrodor");
+            Directory.CreateDirectory(dir);
+            foreach (string name in new[] { "solrodor.exe", "Velneto.LorsaTix.OS.dll" })
+                File.Copy(Path.Combine(BinDir, name), Path.Combine(dir, name));
+            if (withDevice)
+                File.Copy(DeviceDll(), Path.Combine(dir, "device.dll"));
+            return dir;
+        }
+
+        static string DeviceDll()
+        {
+            string dll = Path.Combine(Root, "device.dll");
+            lock (Root)
+            {
+                if (!File.Exists(dll))
+                {
+                    Directory.CreateDirectory(Root);
+                    var r = Exec("gcc", "-shared -fPIC -pthread -o \"" + dll + "\" \"" + Path.Combine(RepoDir, "stubs", "device", "device.c") + "\"", null, null, 60000);
+                    Assert.True(r.ExitCode == 0, r.Output);
+                }
+            }
+            return dll;
+        }
+
+        public class Result
+        {
+            public int ExitCode;
+            public string Output;
+        }
+
+        public static Result Run(string dir, string args, IDictionary<string, string> env = null, string input = null, int timeoutMs = 60000)
+        {
+            return Exec("mono", "\"" + Path.Combine(dir, "solrodor.exe") + "\" " + args, env, input, timeoutMs);
+        }
+
+        public static Process Start(string dir, string args, IDictionary<string, string> env = null)
+        {
+            var process = Process.Start(Info("mono", "\"" + Path.Combine(dir, "solrodor.exe") + "\" " + args, env));
+            process.OutputDataReceived += (s, e) => { };
+            process.BeginOutputReadLine();
+            return process;
+        }
+
+        static ProcessStartInfo Info(string file, string args, IDictionary<string, string> env)
+        {
+            var info = new ProcessStartInfo(file, args)
+            {
+                UseShellExecute = false,
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
+            };
+            if (env != null)
+                foreach (var pair in env)
+                    info.EnvironmentVariables[pair.Key] = pair.Value;
+            return info;
+        }
+
+        public static Result Exec(string file, string args, IDictionary<string, string> env, string input, int timeoutMs)
+        {
+            using (var process = Process.Start(Info(file, args, env)))
+            {
+                var error = process.StandardError.ReadToEndAsync();
+                var output = process.StandardOutput.ReadToEndAsync();
+                if (input != null)
+                    process.StandardInput.Write(input);
+                process.StandardInput.Close();
+                if (!process.WaitForExit(timeoutMs))
+                {
+                    process.Kill();
+                    throw new TimeoutException(file + " " + args);
+                }
+                process.WaitForExit();
+                return new Result { ExitCode = process.ExitCode, Output = output.Result + error.Result };
+            }
+        }
+
+        /// <summary>The log's length now, so that later reads see only what was written since.</summary>
+        public static long LogMark()
+        {
+            return File.Exists(LogFile) ? new FileInfo(LogFile).Length : 0;
+        }
+
+        public static string LogSince(long mark)
+        {
+            using (var stream = new FileStream(LogFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
+            {
+                stream.Position = Math.Min(mark, stream.Length);
+                return new StreamReader(stream).ReadToEnd();
+            }
+        }
+
+        public static void WriteConstIni(string content)
+        {
+            if (content == null)
+                File.Delete(ConstIni);
+            else
+                File.WriteAllText(ConstIni, content);
+        }
+
+        /// <summary>Waits until the condition holds, failing with the message after the timeout.</summary>
+        public static void WaitFor(Func<bool> condition, string message, int timeoutMs = 20000)
+        {
+            var watch = Stopwatch.StartNew();
+            while (!condition())
+            {
+                Assert.True(watch.ElapsedMilliseconds < timeoutMs, message);
+                Thread.Sleep(100);
+            }
+        }
+    }
+}
