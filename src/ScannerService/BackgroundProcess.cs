@@ -45,7 +45,9 @@ namespace Velneto.LorsaTix.ScannerService
 
         public bool IsBusy()
         {
-            return _bw != null && _bw.IsBusy;
+            // _bw is read once: the completion clears it on another thread.
+            var bw = _bw;
+            return bw != null && bw.IsBusy;
         }
 
         [DllImport("kernel32.dll", SetLastError = true)]

@@ -109,7 +109,16 @@ namespace Velneto.LorsaTix.ScannerService
             Velneto.LorsaTix.OS.Logging.OsLog.Console.WriteDebugMessageAlways("background completed - issue stop", false);
             // Stop runs OnStop, which stops the background work and clears the field.
             this.Stop();
+            // Mono's ServiceBase.Stop only runs OnStop; its service host ends on SIGTERM.
+            if (!OsCfg.IsWindows()) {
+                kill(System.Diagnostics.Process.GetCurrentProcess().Id, SIGTERM);
+            }
         }
+
+        const int SIGTERM = 15;
+
+        [System.Runtime.InteropServices.DllImport("libc")]
+        static extern int kill(int pid, int sig);
 
         protected override void Dispose(bool disposing) {
             if (disposing && (components != null)) {

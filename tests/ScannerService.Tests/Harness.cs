@@ -74,7 +74,9 @@ namespace Velneto.LorsaTix.ScannerService.Tests
         {
             var process = Process.Start(Info("mono", "\"" + Path.Combine(dir, "solrodor.exe") + "\" " + args, env));
             process.OutputDataReceived += (s, e) => { };
+            process.ErrorDataReceived += (s, e) => { };
             process.BeginOutputReadLine();
+            process.BeginErrorReadLine();
             return process;
         }
 
@@ -110,6 +112,33 @@ namespace Velneto.LorsaTix.ScannerService.Tests
                 process.WaitForExit();
                 return new Result { ExitCode = process.ExitCode, Output = output.Result + error.Result };
             }
+        }
+
+        /// <summary>Whether the process lives (Mono cannot wait for a process that is not its child).</summary>
+        public static bool Alive(int pid)
+        {
+            string stat = "/proc/" + pid + "/stat";
+            try { return File.Exists(stat) && File.ReadAllText(stat).Split(')')[1].Trim()[0] != 'Z'; }
+            catch (IOException) { return false; }
+        }
+
+        /// <summary>The device stand-in's journal beside the program, one command a line.</summary>
+        public static string Journal(string dir)
+        {
+            string file = Path.Combine(dir, "device.journal");
+            return File.Exists(file) ? File.ReadAllText(file) : "";
+        }
+
+        /// <summary>Waits until the journal's lines, from the first, begin with these commands in order.</summary>
+        public static void WaitForJournal(string dir, params string[] commands)
+        {
+            WaitFor(() => Commands(dir).Take(commands.Length).SequenceEqual(commands),
+                "journal: " + string.Join(",", commands) + " expected, has " + string.Join(",", Commands(dir)));
+        }
+
+        public static string[] Commands(string dir)
+        {
+            return Journal(dir).Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries).Select(l => l.Split(' ')[0]).ToArray();
         }
 
         /// <summary>The log's length now, so that later reads see only what was written since.</summary>
