@@ -110,7 +110,13 @@ namespace Velneto.LorsaTix.ScannerService.Tests
                     throw new TimeoutException(file + " " + args);
                 }
                 process.WaitForExit();
-                return new Result { ExitCode = process.ExitCode, Output = output.Result + error.Result };
+                // a child that the program relaunched may hold the output open
+                System.Threading.Tasks.Task.WaitAll(new[] { output, error }, 2000);
+                return new Result
+                {
+                    ExitCode = process.ExitCode,
+                    Output = (output.IsCompleted ? output.Result : "") + (error.IsCompleted ? error.Result : ""),
+                };
             }
         }
 
