@@ -88,7 +88,7 @@ namespace Velneto.LorsaTix.OS
          return blDelivered;
       }
 
-      static bool ProcessRuns( int a_i32Pid )
+      internal static bool ProcessRuns( int a_i32Pid )
       {
          try
          {

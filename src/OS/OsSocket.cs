@@ -24,32 +24,34 @@ namespace Velneto.LorsaTix.OS
 public class OsSocket
 {
    /// <summary>
-   /// Explicit offsets fix the layout that is passed by reference to the native time functions.
+   /// Explicit offsets fix the layout that is passed by reference to the native time functions:
+   /// two 8-byte fields, as on 64-bit Linux.
    /// </summary>
    [ StructLayout( LayoutKind.Explicit, Pack=4 ) ]
    struct TimeVal
    {
-      [ FieldOffset( 0 ) ] public uint tv_sec;
-      [ FieldOffset( 4 ) ] public uint tv_usec;
+      [ FieldOffset( 0 ) ] public long tv_sec;
+      [ FieldOffset( 8 ) ] public long tv_usec;
    }
 
    [ StructLayout( LayoutKind.Explicit, Pack=4 ) ]
    struct Timespec
    {
-      [ FieldOffset( 0 ) ] public uint tv_sec;
-      [ FieldOffset( 4 ) ] public uint tv_nsec;
+      [ FieldOffset( 0 ) ] public long tv_sec;
+      [ FieldOffset( 8 ) ] public long tv_nsec;
    }
 
    /// <summary>
-   /// The offsets give the byte layout that mq_getattr fills in. Only mq_msgsize is read here.
+   /// The offsets give the byte layout that mq_getattr fills in on 64-bit Linux: four 8-byte
+   /// fields and four reserved ones, 64 bytes in all. Only mq_msgsize is read here.
    /// </summary>
-   [ StructLayout( LayoutKind.Explicit, Pack=4 ) ]
+   [ StructLayout( LayoutKind.Explicit, Pack=4, Size=64 ) ]
    struct mq_attr
    {
-      [ FieldOffset( 0 ) ] public uint mq_flags;     // message queue flags 
-      [ FieldOffset( 4 ) ] public uint mq_maxmsg;    // max number of messages
-      [ FieldOffset( 8 ) ] public uint mq_msgsize;   // max message size
-      [ FieldOffset( 16 ) ] public uint mq_curmsgs;  // number of messages so far
+      [ FieldOffset( 0 ) ] public long mq_flags;     // message queue flags 
+      [ FieldOffset( 8 ) ] public long mq_maxmsg;    // max number of messages
+      [ FieldOffset( 16 ) ] public long mq_msgsize;  // max message size
+      [ FieldOffset( 24 ) ] public long mq_curmsgs;  // number of messages so far
    }
 
    /// <summary>
