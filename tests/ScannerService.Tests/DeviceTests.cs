@@ -77,13 +77,13 @@ namespace Velneto.LorsaTix.ScannerService.Tests
         public void ServiceStartsUnderServiceHostAndStopsOnTerm()
         {
             string lockFile = Path.Combine(_dir, "service.lock");
-            var result = Harness.Exec("mono-service", "-l:" + lockFile + " -d:" + _dir + " " + Path.Combine(_dir, "solrodor.exe"), null, null, 20000);
+            var result = Harness.Exec("mono-service", "-l:" + lockFile + " -d:" + _dir + " " + Path.Combine(_dir, "solrodor.exe"), null, 20000);
             Assert.Equal(0, result.ExitCode);
             Harness.WaitForJournal(_dir, "interfaceopen", "monitorbegin");
             var service = Process.GetProcessById(int.Parse(File.ReadAllText(lockFile).Trim()));
             _processes.Add(service);
 
-            Harness.Exec("kill", "-TERM " + service.Id, null, null, 5000);
+            Harness.Exec("kill", "-TERM " + service.Id, null, 5000);
             Harness.WaitForJournal(_dir, "interfaceopen", "monitorbegin", "monitorend", "interfaceclose");
             Harness.WaitFor(() => !Harness.Alive(service.Id), "service still runs");
         }
@@ -95,7 +95,7 @@ namespace Velneto.LorsaTix.ScannerService.Tests
             DeviceAnswers("notconfigured");
             string lockFile = Path.Combine(_dir, "service.lock");
             long mark = Harness.LogMark();
-            Harness.Exec("mono-service", "-l:" + lockFile + " -d:" + _dir + " " + Path.Combine(_dir, "solrodor.exe"), null, null, 20000);
+            Harness.Exec("mono-service", "-l:" + lockFile + " -d:" + _dir + " " + Path.Combine(_dir, "solrodor.exe"), null, 20000);
             Harness.WaitFor(() => Harness.LogSince(mark).Contains("Service mode completed"), "service did not stop");
             Assert.Equal(new[] { "interfaceopen", "interfaceclose" }, Harness.Commands(_dir));
         }

@@ -52,7 +52,7 @@ namespace Velneto.LorsaTix.ScannerService.Tests
                 if (!File.Exists(dll))
                 {
                     Directory.CreateDirectory(Root);
-                    var r = Exec("gcc", "-shared -fPIC -pthread -o \"" + dll + "\" \"" + Path.Combine(RepoDir, "stubs", "device", "device.c") + "\"", null, null, 60000);
+                    var r = Exec("gcc", "-shared -fPIC -pthread -o \"" + dll + "\" \"" + Path.Combine(RepoDir, "stubs", "device", "device.c") + "\"", null, 60000);
                     Assert.True(r.ExitCode == 0, r.Output);
                 }
             }
@@ -65,14 +65,14 @@ namespace Velneto.LorsaTix.ScannerService.Tests
             public string Output;
         }
 
-        public static Result Run(string dir, string args, IDictionary<string, string> env = null, string input = null, int timeoutMs = 60000)
+        public static Result Run(string dir, string args, IDictionary<string, string> env = null, int timeoutMs = 60000)
         {
-            return Exec("mono", "\"" + Path.Combine(dir, "solrodor.exe") + "\" " + args, env, input, timeoutMs);
+            return Exec("mono", "\"" + Path.Combine(dir, "solrodor.exe") + "\" " + args, env, timeoutMs);
         }
 
-        public static Process Start(string dir, string args, IDictionary<string, string> env = null)
+        public static Process Start(string dir, string args)
         {
-            var process = Process.Start(Info("mono", "\"" + Path.Combine(dir, "solrodor.exe") + "\" " + args, env));
+            var process = Process.Start(Info("mono", "\"" + Path.Combine(dir, "solrodor.exe") + "\" " + args, null));
             process.OutputDataReceived += (s, e) => { };
             process.ErrorDataReceived += (s, e) => { };
             process.BeginOutputReadLine();
@@ -95,14 +95,12 @@ namespace Velneto.LorsaTix.ScannerService.Tests
             return info;
         }
 
-        public static Result Exec(string file, string args, IDictionary<string, string> env, string input, int timeoutMs)
+        public static Result Exec(string file, string args, IDictionary<string, string> env, int timeoutMs)
         {
             using (var process = Process.Start(Info(file, args, env)))
             {
                 var error = process.StandardError.ReadToEndAsync();
                 var output = process.StandardOutput.ReadToEndAsync();
-                if (input != null)
-                    process.StandardInput.Write(input);
                 process.StandardInput.Close();
                 if (!process.WaitForExit(timeoutMs))
                 {

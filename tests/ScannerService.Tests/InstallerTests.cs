@@ -35,7 +35,7 @@ namespace Velneto.LorsaTix.ScannerService.Tests
 
         string Tool(string name, string args)
         {
-            return Harness.Exec(Path.Combine(Harness.RepoDir, "stubs", name), args, _env, null, 20000).Output;
+            return Harness.Exec(Path.Combine(Harness.RepoDir, "stubs", name), args, _env, 20000).Output;
         }
 
         string Query()
