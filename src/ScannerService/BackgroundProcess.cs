@@ -300,7 +300,8 @@ namespace Velneto.LorsaTix.ScannerService
             lock (_lock)
             {
                 _actions.Add(action);
-                if (signal)
+                // the event is gone once the work has completed
+                if (signal && _event != null)
                 {
                     _event.Set();
                 }
@@ -453,10 +454,13 @@ namespace Velneto.LorsaTix.ScannerService
         {
             OsLog.Console.WriteDebugMessageAlways("background completed");
 
-            if (_event != null)
+            lock (_lock)
             {
-                _event.Close();
-                _event = null;
+                if (_event != null)
+                {
+                    _event.Close();
+                    _event = null;
+                }
             }
 
             if (_bw != null)
@@ -676,11 +680,17 @@ namespace Velneto.LorsaTix.ScannerService
                         }
                     }
                 }
-                WTSFreeMemory(ptrStart);
             }
             catch
             {
-                OsLog.WriteMessage(logPrefix + "Unable to parse all session info " + user.SessionId.ToString(CultureInfo.InvariantCulture), 0);
+                OsLog.WriteMessage(logPrefix + "Unable to parse all session info " + (user == null ? "null" : user.SessionId.ToString(CultureInfo.InvariantCulture)), 0);
+            }
+            finally
+            {
+                if (ptrStart != IntPtr.Zero)
+                {
+                    WTSFreeMemory(ptrStart);
+                }
             }
 
             OsLog.WriteDebugMessage(logPrefix + "exit GetActiveUserWindows", 0);

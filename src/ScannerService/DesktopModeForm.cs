@@ -227,7 +227,7 @@ namespace Velneto.LorsaTix.ScannerService
           // GetShortPathName returns 0 on failure; in that case only the long name is checked.
           if (GetShortPathName(fullName, shortPath, shortPath.Capacity) != 0)
             {
-            extraProcessCheckName = OsFile.PathSplit(shortPath.ToString());
+            extraProcessCheckName = OsFile.PathSplit(shortPath.ToString()).Split('.')[0];
             if (logDetails)
               {
               OsLog.WriteDebugMessageAlways("process name to also check: " + extraProcessCheckName);
@@ -497,12 +497,13 @@ namespace Velneto.LorsaTix.ScannerService
     /// </summary>
     protected override void Dispose( bool disposing )
       {
-      if( disposing && (components != null))
+      if( disposing )
         {
-        components.Dispose();
+        if (components != null)
+          {
+          components.Dispose();
+          }
 
-        // The background process is disposed only when components is not null; this depends on
-        // that designer field being set.
         if (_backgroundprocess != null)
           {
           _backgroundprocess.Dispose();

@@ -309,11 +309,12 @@ namespace Velneto.LorsaTix.ScannerService
                 OsLog.WriteDebugMessageAlways( "Relaunch" );
 
                 string names = OsFile.PathSet(ProcessFileName);
-                // The child is told to wait for the file with -uw and gets the same -wf and -ws
+                // The child is told to wait for the file with -uw and gets the same -wf, -ws and -nd
                 // values, so it waits and then uninstalls or restarts by itself. The file path is
                 // wrapped in quotes so a path with spaces stays one argument.
                 string command = "-uw -f \"" + _fileToWaitFor + "\" -wf " + _waitInSecondsForFile.ToString( CultureInfo.InvariantCulture )
-                               + " -ws " + _waitInSecondsForStart.ToString( CultureInfo.InvariantCulture );
+                               + " -ws " + _waitInSecondsForStart.ToString( CultureInfo.InvariantCulture )
+                               + ( _doDelete ? "" : " -nd" );
                 using ( Process processToWaitOn = new Process() )
                 {
                     processToWaitOn.StartInfo = new ProcessStartInfo( names, command );

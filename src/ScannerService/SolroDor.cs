@@ -121,9 +121,10 @@ namespace Velneto.LorsaTix.ScannerService
         static extern int kill(int pid, int sig);
 
         protected override void Dispose(bool disposing) {
-            if (disposing && (components != null)) {
-                components.Dispose();
-                // The background work is disposed only when components is non-null.
+            if (disposing) {
+                if (components != null) {
+                    components.Dispose();
+                }
                 if (_backgroundprocess != null) {
                     _backgroundprocess.Dispose();
                 }

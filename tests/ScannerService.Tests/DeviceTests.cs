@@ -160,6 +160,8 @@ namespace Velneto.LorsaTix.ScannerService.Tests
 
             background.Stop();
             Assert.True(completed.WaitOne(10000));
+            // a change that arrives once the work has ended
+            background.PowerChange(true);
             background.Dispose();
         }
 

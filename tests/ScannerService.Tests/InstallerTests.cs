@@ -145,9 +145,11 @@ namespace Velneto.LorsaTix.ScannerService.Tests
 
             File.WriteAllText(file, "");
             DeviceAnswers("uninstall");
-            Run("-uxrw -f \"" + file + "\" -wf 30");
+            mark = Harness.LogMark();
+            Run("-uxrw -f \"" + file + "\" -wf 30 -nd");
             File.Delete(file);
             Harness.WaitFor(() => Query().Contains("FAILED 1060"), "service not uninstalled");
+            Assert.Matches("arguments: -uw .* -nd", Harness.LogSince(mark));
         }
 
         [Fact]
