@@ -170,15 +170,18 @@ public class OsSocket
       {
          try
          {
-            // Shutdown comes before Close so both directions end before the handle is released. An
-            // exception is only logged.
+            // Shutdown comes before Close so both directions end before the handle is released. A
+            // failed shutdown, as when the peer is gone, is only logged; the socket is closed anyway.
             m_socket.Shutdown(SocketShutdown.Both);
-            m_socket.Close();
-            m_socket = null;
          }
          catch( Exception ex )
          {
             OsLog.WriteMessage( ex.Message, Logging.Level.Error );
+         }
+         finally
+         {
+            m_socket.Close();
+            m_socket = null;
          }
       }
 
@@ -367,6 +370,10 @@ public class OsSocket
             {
                Logging.OsLog.WriteMessage( "Unable to connect to socket: " + a_strAddress + ":" + a_strPort );
                Logging.OsLog.WriteMessage( ex.Message, Logging.Level.Error );
+               if( m_socket != null )
+               {
+                  m_socket.Close();
+               }
                m_socket = null;
                return OsStatus.OsSts.Fail;
             }

@@ -78,6 +78,8 @@ namespace Velneto.LorsaTix.ScannerService.Tests
             var reply = new OsXmlTask();
             Assert.True(reply.FromXml("<task id='7' reply='7'><reportstatus><status>notconfigured</status></reportstatus></task>"));
             Assert.Equal(OsXmlTask.Status.NotConfigured, reply.ReplyStatus);
+            Assert.True(reply.FromXml("<task id='7' reply='7'><reportstatus><detail/><status>busy</status></reportstatus></task>"));
+            Assert.Equal(OsXmlTask.Status.Busy, reply.ReplyStatus);
             Assert.False(reply.FromXml("<task id='7'><reportstatus><status>success</status></reportstatus></task>"));
             Assert.Equal(OsXmlTask.Status.Fail, reply.ReplyStatus);
         }

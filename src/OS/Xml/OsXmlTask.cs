@@ -56,9 +56,9 @@ namespace Velneto.LorsaTix.OS.Xml
                 Name = a_xmlnode.Name;
                 // Keeps the raw markup of this node, including all nested children.
                 XmlText = a_xmlnode.OuterXml;
-                // A node whose first child has no children of its own is a leaf: its text becomes
-                // Value. Otherwise every child becomes a sub-argument, whatever its node type.
-                if (a_xmlnode.FirstChild == null || !(a_xmlnode.FirstChild.HasChildNodes))
+                // A node without child elements is a leaf: its text becomes Value. Otherwise every
+                // child becomes a sub-argument, whatever its node type.
+                if (a_xmlnode.SelectSingleNode( "*" ) == null)
                 {
                     Value = a_xmlnode.InnerText;
                     Arguments = null;
@@ -210,11 +210,10 @@ namespace Velneto.LorsaTix.OS.Xml
                                                            StringSplitOptions.RemoveEmptyEntries );
                     // Exactly one piece must remain; "300_dpi_dpi" splits into one piece too and
                     // still parses as 300.
-                    if (strarrayValues.Length == 1)
+                    int iResolution;
+                    if (strarrayValues.Length == 1 && Int32.TryParse( strarrayValues[0], out iResolution ))
                     {
-                        // Convert.ToInt32 throws on non-numeric text such as "abc_dpi"; no default
-                        // is used there.
-                        return Convert.ToInt32( strarrayValues[0] );
+                        return iResolution;
                     }
                 }
                 OsLog.WriteMessage( "Unexpected resolution: " + Value, 0 );
