@@ -470,9 +470,8 @@ namespace Velneto.LorsaTix.OS.Xml
         /// </summary>
         public bool FromXml( string a_strXml )
         {
-            long lINVALID_TASK_ID;
-            ReplyId = lINVALID_TASK_ID = INVALID_TASK_ID;
-            TaskId = lINVALID_TASK_ID;
+            ReplyId = INVALID_TASK_ID;
+            TaskId = INVALID_TASK_ID;
             ReplyStatus = Status.Fail;
 
             if (Commands != null)
@@ -512,15 +511,15 @@ namespace Velneto.LorsaTix.OS.Xml
             }
             catch
             {
-                ReplyId = lINVALID_TASK_ID = INVALID_TASK_ID;
-                TaskId = lINVALID_TASK_ID;
+                ReplyId = INVALID_TASK_ID;
+                TaskId = INVALID_TASK_ID;
             }
             // Negative ids are rejected the same as missing ones.
             if (TaskId < 0 || ReplyId < 0)
             {
                 OsLog.WriteMessage( "Task is missing or has invalid attributes.", 0 );
-                ReplyId = lINVALID_TASK_ID = INVALID_TASK_ID;
-                TaskId = lINVALID_TASK_ID;
+                ReplyId = INVALID_TASK_ID;
+                TaskId = INVALID_TASK_ID;
                 return false;
             }
             // The raw text is kept only after the ids are valid.
