@@ -138,7 +138,7 @@ namespace Velneto.LorsaTix.ScannerService
         /// </summary>
         public static bool IsActiveUser(bool useUserName)
         {
-            OsLog.WriteDebugMessage("Enter method", 0);
+            OsLog.WriteDebugMessage("Enter method", Level.Info);
 
             bool isActive;
             if (OsCfg.IsWindows())
@@ -152,12 +152,12 @@ namespace Velneto.LorsaTix.ScannerService
                 {
                     uint sessionIdConsole = WTSGetActiveConsoleSessionId();
                     isActive = Program.ProcessSessionId == sessionIdConsole;
-                    OsLog.WriteDebugMessage("session id: " + Program.ProcessSessionId.ToString(CultureInfo.InvariantCulture) + "," + sessionIdConsole.ToString(CultureInfo.InvariantCulture), 0);
+                    OsLog.WriteDebugMessage("session id: " + Program.ProcessSessionId.ToString(CultureInfo.InvariantCulture) + "," + sessionIdConsole.ToString(CultureInfo.InvariantCulture), Level.Info);
                 }
             }
             else if (OsCfg.IsLinux() || OsCfg.IsMacOsX())
             {
-                OsLog.WriteMessage("***Linux and Mac not figured out yet***", 0);
+                OsLog.WriteMessage("***Linux and Mac not figured out yet***", Level.Info);
                 isActive = true;
             }
             else
@@ -165,7 +165,7 @@ namespace Velneto.LorsaTix.ScannerService
                 throw new NotSupportedException("operating system is not supported");
             }
 
-            OsLog.WriteDebugMessage("Exit method: " + isActive, 0);
+            OsLog.WriteDebugMessage("Exit method: " + isActive, Level.Info);
             return isActive;
         }
 
@@ -198,7 +198,7 @@ namespace Velneto.LorsaTix.ScannerService
                 {
                     if (_sessionEventType == InterfaceLoadType.Unknown)
                     {
-                        OsLog.WriteDebugMessage("Watch for user switch events", 0);
+                        OsLog.WriteDebugMessage("Watch for user switch events", Level.Info);
                         SystemEvents.SessionSwitch += new SessionSwitchEventHandler(SystemEvents_SessionSwitch);
                     }
                     _sessionEventType = interfaceLoadType;
@@ -241,7 +241,7 @@ namespace Velneto.LorsaTix.ScannerService
         public static bool StillNeeded()
         {
             bool success = false;
-            OsLog.WriteDebugMessage("Enter method", 0);
+            OsLog.WriteDebugMessage("Enter method", Level.Info);
 
             using (var backgroundProcess = new BackgroundProcess(null))
             {
@@ -249,7 +249,7 @@ namespace Velneto.LorsaTix.ScannerService
                 backgroundProcess.InterfaceUnload();
             }
             
-            OsLog.WriteDebugMessage("Exit method: " + success, 0);
+            OsLog.WriteDebugMessage("Exit method: " + success, Level.Info);
             return success;
         }
 
@@ -260,7 +260,7 @@ namespace Velneto.LorsaTix.ScannerService
             switch (sessionChangeType)
             {
                 case SessionChangeType.Unknown:
-                    OsLog.WriteDebugMessage("Unknown change type", 0);
+                    OsLog.WriteDebugMessage("Unknown change type", Level.Info);
                     return;
                 case SessionChangeType.LogOn: 
                     actionType = Action.ActionType.LogOn;
@@ -348,7 +348,7 @@ namespace Velneto.LorsaTix.ScannerService
                 }
                 if (!_interProcess.StartReader(interProcessMode, InterProcessCommandDelegate))
                 {
-                    OsLog.WriteMessage("***Unable to watch for inter process messages***", 0);
+                    OsLog.WriteMessage("***Unable to watch for inter process messages***", Level.Info);
                 }
             }
 
@@ -473,7 +473,7 @@ namespace Velneto.LorsaTix.ScannerService
 
             if (_sessionEventType != InterfaceLoadType.Unknown)
             {
-                OsLog.WriteDebugMessage("Stop watching for user switch events", 0);
+                OsLog.WriteDebugMessage("Stop watching for user switch events", Level.Info);
                 _sessionEventType = InterfaceLoadType.Unknown;
                 SystemEvents.SessionSwitch -= new SessionSwitchEventHandler(SystemEvents_SessionSwitch);
             }
@@ -561,7 +561,7 @@ namespace Velneto.LorsaTix.ScannerService
 
         void SystemEvents_SessionSwitch(object sender, SessionSwitchEventArgs e)
         {
-            OsLog.WriteDebugMessage("SessionSwitch: " + e.Reason, 0);
+            OsLog.WriteDebugMessage("SessionSwitch: " + e.Reason, Level.Info);
             switch (e.Reason)
             {
                 case SessionSwitchReason.ConsoleConnect:
@@ -570,11 +570,11 @@ namespace Velneto.LorsaTix.ScannerService
                 case SessionSwitchReason.ConsoleDisconnect:
                     if ((_sessionEventType == InterfaceLoadType.DesktopUser) && IsActiveUser(true))
                     {
-                        OsLog.WriteDebugMessage("SessionSwitch: do not stop, running as 1 per user and we are still active", 0);
+                        OsLog.WriteDebugMessage("SessionSwitch: do not stop, running as 1 per user and we are still active", Level.Info);
                     }
                     else
                     {
-                        OsLog.WriteDebugMessageAlways("SessionSwitch: received request to stop", 0);
+                        OsLog.WriteDebugMessageAlways("SessionSwitch: received request to stop", Level.Info);
                         ActionAdd(new Action(Action.ActionType.Stop));
                     }
                     break;
@@ -595,7 +595,7 @@ namespace Velneto.LorsaTix.ScannerService
         void SendCurrentUser()
         {
             User user = null;
-            OsLog.WriteDebugMessage("userchanged: Enter method", 0);
+            OsLog.WriteDebugMessage("userchanged: Enter method", Level.Info);
 
             if (OsCfg.IsWindows())
             {
@@ -610,7 +610,7 @@ namespace Velneto.LorsaTix.ScannerService
             }
             else if (OsCfg.IsLinux() || OsCfg.IsMacOsX())
             {
-                OsLog.WriteMessage("userchanged: ***Linux and Mac not figured out yet***", 0);
+                OsLog.WriteMessage("userchanged: ***Linux and Mac not figured out yet***", Level.Info);
             }
             else
             {
@@ -621,7 +621,7 @@ namespace Velneto.LorsaTix.ScannerService
             {
                 UserChanged(true, user);
             }
-            OsLog.WriteDebugMessage("userchanged: Exit method", 0);
+            OsLog.WriteDebugMessage("userchanged: Exit method", Level.Info);
         }
 
         static User GetActiveUserWindows(string logPrefix, string checkUserActive = null)
@@ -635,7 +635,7 @@ namespace Velneto.LorsaTix.ScannerService
 
             try
             {
-                OsLog.WriteDebugMessage(logPrefix + "enter GetActiveUserWindows - WTSGetActiveConsoleSessionId: " + (sessionId = WTSGetActiveConsoleSessionId()).ToString(CultureInfo.InvariantCulture), 0);
+                OsLog.WriteDebugMessage(logPrefix + "enter GetActiveUserWindows - WTSGetActiveConsoleSessionId: " + (sessionId = WTSGetActiveConsoleSessionId()).ToString(CultureInfo.InvariantCulture), Level.Info);
 
                 if (WTSEnumerateSessionsW(IntPtr.Zero, 0, 1, ref ptrStart, ref cnt) == 0)
                 {
@@ -651,7 +651,7 @@ namespace Velneto.LorsaTix.ScannerService
 
                     if (sessionInfoT.SessionId >= 65536)
                     {
-                        OsLog.WriteDebugMessage(logPrefix + "Skip user: " + sessionInfoT.SessionId.ToString(CultureInfo.InvariantCulture), 0);
+                        OsLog.WriteDebugMessage(logPrefix + "Skip user: " + sessionInfoT.SessionId.ToString(CultureInfo.InvariantCulture), Level.Info);
                         continue;
                     }
 
@@ -660,7 +660,7 @@ namespace Velneto.LorsaTix.ScannerService
                     {
                         if (userT.Active)
                         {
-                            OsLog.WriteDebugMessage(logPrefix + "Active user: " + userT.ToString(), 0);
+                            OsLog.WriteDebugMessage(logPrefix + "Active user: " + userT.ToString(), Level.Info);
                             if (!string.IsNullOrEmpty(checkUserActive))
                             {
                                 if (userT.Name == checkUserActive)
@@ -671,7 +671,7 @@ namespace Velneto.LorsaTix.ScannerService
                             }
                             else if (user != null)
                             {
-                                OsLog.WriteMessage(logPrefix + "Found more than one active users " + user.ToString(), 0);
+                                OsLog.WriteMessage(logPrefix + "Found more than one active users " + user.ToString(), Level.Info);
                             }
                             else
                             {
@@ -683,7 +683,7 @@ namespace Velneto.LorsaTix.ScannerService
             }
             catch
             {
-                OsLog.WriteMessage(logPrefix + "Unable to parse all session info " + (user == null ? "null" : user.SessionId.ToString(CultureInfo.InvariantCulture)), 0);
+                OsLog.WriteMessage(logPrefix + "Unable to parse all session info " + (user == null ? "null" : user.SessionId.ToString(CultureInfo.InvariantCulture)), Level.Info);
             }
             finally
             {
@@ -693,14 +693,14 @@ namespace Velneto.LorsaTix.ScannerService
                 }
             }
 
-            OsLog.WriteDebugMessage(logPrefix + "exit GetActiveUserWindows", 0);
+            OsLog.WriteDebugMessage(logPrefix + "exit GetActiveUserWindows", Level.Info);
             return user;
         }
 
         static User UserFromSessionId(int sessionId)
         {
             User user = null;
-            OsLog.WriteDebugMessage("userchanged: enter UserFromSessionId", 0);
+            OsLog.WriteDebugMessage("userchanged: enter UserFromSessionId", Level.Info);
 
             if (OsCfg.IsWindows())
             {
@@ -708,13 +708,13 @@ namespace Velneto.LorsaTix.ScannerService
             }
             else if (OsCfg.IsLinux() || OsCfg.IsMacOsX())
             {
-                OsLog.WriteMessage("userchanged: ***Linux and Mac not figured out yet***", 0);
+                OsLog.WriteMessage("userchanged: ***Linux and Mac not figured out yet***", Level.Info);
             }
             else
             {
                 throw new NotSupportedException("operating system is not supported");
             }
-            OsLog.WriteDebugMessage("userchanged: exit UserFromSessionId", 0);
+            OsLog.WriteDebugMessage("userchanged: exit UserFromSessionId", Level.Info);
             return user;
         }
 
@@ -724,7 +724,7 @@ namespace Velneto.LorsaTix.ScannerService
             uint bytesRead = 0;
 
             var user = new User(sessionId: sessionId);
-            OsLog.WriteDebugMessage(logPrefix + "enter UserFromSessionIdWindows", 0);
+            OsLog.WriteDebugMessage(logPrefix + "enter UserFromSessionIdWindows", Level.Info);
 
             try
             {
@@ -739,13 +739,13 @@ namespace Velneto.LorsaTix.ScannerService
                     }
                     catch
                     {
-                        OsLog.WriteMessage(logPrefix + "Error reading user name for " + user.ToString() + ": " + bytesRead.ToString(CultureInfo.InvariantCulture), 0);
+                        OsLog.WriteMessage(logPrefix + "Error reading user name for " + user.ToString() + ": " + bytesRead.ToString(CultureInfo.InvariantCulture), Level.Info);
                     }
                     WTSFreeMemory(ptr);
                 }
                 else
                 {
-                    OsLog.WriteDebugMessage(logPrefix + "session not found (" + Marshal.GetLastWin32Error() + "): " + user.ToString(), 0);
+                    OsLog.WriteDebugMessage(logPrefix + "session not found (" + Marshal.GetLastWin32Error() + "): " + user.ToString(), Level.Info);
                     return null;
                 }
 
@@ -761,23 +761,23 @@ namespace Velneto.LorsaTix.ScannerService
                     }
                     catch
                     {
-                        OsLog.WriteMessage(logPrefix + "error reading state " + user.ToString() + ": " + bytesRead.ToString(CultureInfo.InvariantCulture), 0);
+                        OsLog.WriteMessage(logPrefix + "error reading state " + user.ToString() + ": " + bytesRead.ToString(CultureInfo.InvariantCulture), Level.Info);
                     }
                     WTSFreeMemory(ptr);
                 }
             }
             catch
             {
-                OsLog.WriteMessage(logPrefix + "error reading session info " + user.ToString(), 0);
+                OsLog.WriteMessage(logPrefix + "error reading session info " + user.ToString(), Level.Info);
                 return null;
             }
 
             if (string.IsNullOrEmpty(user.Name))
             {
-                OsLog.WriteDebugMessage(logPrefix + "user name not valid: " + user.ToString(), 0);
+                OsLog.WriteDebugMessage(logPrefix + "user name not valid: " + user.ToString(), Level.Info);
                 return null;
             }
-            OsLog.WriteDebugMessage(logPrefix + "exit UserFromSessionIdWindows - user: " + user.ToString(), 0);
+            OsLog.WriteDebugMessage(logPrefix + "exit UserFromSessionIdWindows - user: " + user.ToString(), Level.Info);
             return user;
         }
 
@@ -854,11 +854,11 @@ namespace Velneto.LorsaTix.ScannerService
         InterfaceStatus InterfaceLoad(InterfaceLoadType interfaceloadtype, bool sendCurrentUser)
         {
             bool monitorBackground = false;
-            OsLog.WriteDebugMessage("Enter method", 0);
+            OsLog.WriteDebugMessage("Enter method", Level.Info);
 
             if (_oslexiconentry != null)
             {
-                OsLog.WriteMessage("InterfaceLoad() was already called", 0);
+                OsLog.WriteMessage("InterfaceLoad() was already called", Level.Info);
                 return InterfaceStatus.Success;
             }
             InterfaceUnload();
@@ -868,7 +868,7 @@ namespace Velneto.LorsaTix.ScannerService
             _oslexiconentry = new OsLexiconEntry();
             if (!_oslexiconentry.Load(modulePath, "DeviceEvent", "KAS", "DEV"))
             {
-                OsLog.WriteMessage("unable to load the dll: " + modulePath, 0);
+                OsLog.WriteMessage("unable to load the dll: " + modulePath, Level.Info);
                 _oslexiconentry = null;
                 return InterfaceStatus.Fail;
             }
@@ -917,7 +917,7 @@ namespace Velneto.LorsaTix.ScannerService
             switch (reply.ReplyStatus)
             {
                 case OsXmlTask.Status.Uninstall:
-                    OsLog.WriteDebugMessage("no longer needed", 0);
+                    OsLog.WriteDebugMessage("no longer needed", Level.Info);
                     InterfaceUnload();
                     return InterfaceStatus.Uninstall;
 
@@ -926,7 +926,7 @@ namespace Velneto.LorsaTix.ScannerService
                     {
                         if (reply.ReplyStatus == OsXmlTask.Status.NotConfigured)
                         {
-                            OsLog.WriteDebugMessage("no scanner is configured at this time", 0);
+                            OsLog.WriteDebugMessage("no scanner is configured at this time", Level.Info);
                             if (monitorBackground)
                             {
                                 OsLog.WriteDebugMessageAlways("Service is not needed, so unload DLL");
@@ -947,11 +947,11 @@ namespace Velneto.LorsaTix.ScannerService
                             return InterfaceStatus.Fail;
                         }
 
-                        OsLog.WriteDebugMessage("Exit method", 0);
+                        OsLog.WriteDebugMessage("Exit method", Level.Info);
                         return InterfaceStatus.Success;
                     }
                 default:
-                    OsLog.WriteMessage("<interfaceopen> failed: " + reply.ReplyStatus, 0);
+                    OsLog.WriteMessage("<interfaceopen> failed: " + reply.ReplyStatus, Level.Info);
                     InterfaceUnload();
                     return InterfaceStatus.Fail;
             }
@@ -967,7 +967,7 @@ namespace Velneto.LorsaTix.ScannerService
                 var reply = _oslexiconentry.SendTask(task);
                 if (reply.ReplyStatus != OsXmlTask.Status.Success)
                 {
-                    OsLog.WriteMessage("<interfaceclose> failed: " + reply.ReplyStatus, 0);
+                    OsLog.WriteMessage("<interfaceclose> failed: " + reply.ReplyStatus, Level.Info);
                 }
                 _oslexiconentry.Unload();
                 _oslexiconentry = null;
@@ -978,11 +978,11 @@ namespace Velneto.LorsaTix.ScannerService
 
         void UserChanged(bool loggedOn, User user)
         {
-            OsLog.WriteDebugMessage("userchanged: enter UserChanged (user:" + (user != null) + " _oslexiconentry:" + (_oslexiconentry != null) + ")", 0);
+            OsLog.WriteDebugMessage("userchanged: enter UserChanged (user:" + (user != null) + " _oslexiconentry:" + (_oslexiconentry != null) + ")", Level.Info);
 
             if (user == null)
             {
-                OsLog.WriteDebugMessage("userchanged: exit UserChanged - No user info supplied", 0);
+                OsLog.WriteDebugMessage("userchanged: exit UserChanged - No user info supplied", Level.Info);
                 return;
             }
 
@@ -998,30 +998,30 @@ namespace Velneto.LorsaTix.ScannerService
                 var reply = _oslexiconentry.SendTask(task);
                 if ((reply.ReplyStatus != OsXmlTask.Status.Success) && (reply.ReplyStatus != OsXmlTask.Status.NotConfigured))
                 {
-                    OsLog.WriteMessage("userchanged: <userchanged> failed: " + reply.ReplyStatus, 0);
+                    OsLog.WriteMessage("userchanged: <userchanged> failed: " + reply.ReplyStatus, Level.Info);
                 }
             }
-            OsLog.WriteDebugMessage("userchanged: exit UserChanged", 0);
+            OsLog.WriteDebugMessage("userchanged: exit UserChanged", Level.Info);
         }
 
         bool InterfaceMonitorStart()
         {
-            OsLog.WriteDebugMessage("Enter method", 0);
+            OsLog.WriteDebugMessage("Enter method", Level.Info);
 
             if (string.IsNullOrEmpty(_monitorName))
             {
-                OsLog.WriteDebugMessage("nothing to monitor", 0);
+                OsLog.WriteDebugMessage("nothing to monitor", Level.Info);
                 return true;
             }
 
             if (_oslexiconentry == null)
             {
-                OsLog.WriteMessage("InterfaceLoad() was not called", 0);
+                OsLog.WriteMessage("InterfaceLoad() was not called", Level.Info);
                 return false;
             }
             if (_isMonitorStarted)
             {
-                OsLog.WriteMessage("InterfaceMonitorStart() was already called, so not doing it again", 0);
+                OsLog.WriteMessage("InterfaceMonitorStart() was already called, so not doing it again", Level.Info);
                 return true;
             }
 
@@ -1030,12 +1030,12 @@ namespace Velneto.LorsaTix.ScannerService
             var reply = _oslexiconentry.SendTask(task);
             if (reply.ReplyStatus != OsXmlTask.Status.Success)
             {
-                OsLog.WriteMessage("<" + _monitorName + "begin> failed: " + reply.ReplyStatus, 0);
+                OsLog.WriteMessage("<" + _monitorName + "begin> failed: " + reply.ReplyStatus, Level.Info);
                 return false;
             }
             _isMonitorStarted = true;
 
-            OsLog.WriteDebugMessage("Exit method", 0);
+            OsLog.WriteDebugMessage("Exit method", Level.Info);
             return true;
         }
 
@@ -1053,7 +1053,7 @@ namespace Velneto.LorsaTix.ScannerService
                 var reply = _oslexiconentry.SendTask(task);
                 if (reply.ReplyStatus != OsXmlTask.Status.Success)
                 {
-                    OsLog.WriteMessage("<" + _monitorName + "end> failed: " + reply.ReplyStatus, 0);
+                    OsLog.WriteMessage("<" + _monitorName + "end> failed: " + reply.ReplyStatus, Level.Info);
                 }
             }
             _isMonitorStarted = false;

@@ -34,7 +34,7 @@ namespace Velneto.LorsaTix.ScannerService
       // value, including an empty one, counts as set.
       if ((disableDesktopCheckValue == null) && (isActiveUser == false))
         {
-        OsLog.WriteDebugMessageAlways("Cannot run desktop mode for: " + Program.UserName + " " + Program.ProcessSessionId, 0);
+        OsLog.WriteDebugMessageAlways("Cannot run desktop mode for: " + Program.UserName + " " + Program.ProcessSessionId, Level.Info);
         return;
         }
 
@@ -58,13 +58,13 @@ namespace Velneto.LorsaTix.ScannerService
           {
           _eventForSingleInstance.Close();
           _eventForSingleInstance = null;
-          OsLog.WriteDebugMessageAlways("Desktop mode already running for: " + Program.UserName, 0);
+          OsLog.WriteDebugMessageAlways("Desktop mode already running for: " + Program.UserName, Level.Info);
           return;
           }
         }
       catch (Exception Ex)
         {
-        OsLog.WriteMessage("exception testing for single instance " + Ex.Message, 0);
+        OsLog.WriteMessage("exception testing for single instance " + Ex.Message, Level.Info);
         // Only these four exception types let startup continue without the single-instance guard;
         // any other exception propagates out of Run.
         if (Ex is UnauthorizedAccessException

@@ -30,14 +30,14 @@ namespace Velneto.LorsaTix.ScannerService
         }
 
         protected override void OnStart(string[] args) {
-            OsLog.WriteDebugMessageAlways("Service is starting", 0);
+            OsLog.WriteDebugMessageAlways("Service is starting", Level.Info);
             if (_backgroundprocess != null) {
                 _backgroundprocess.Start(InterfaceLoadType.Service);
             }
         }
 
         protected override void OnStop() {
-            OsLog.WriteDebugMessageAlways("Service is stopping", 0);
+            OsLog.WriteDebugMessageAlways("Service is stopping", Level.Info);
             if (_backgroundprocess != null) {
                 _backgroundprocess.Stop();
                 // After Stop the field is cleared, so later session, power and dispose calls skip
@@ -46,7 +46,7 @@ namespace Velneto.LorsaTix.ScannerService
             }            
         }
         protected override void OnSessionChange(SessionChangeDescription changeDescription) {
-            OsLog.WriteDebugMessage("Session changed: " + changeDescription.SessionId.ToString(CultureInfo.InvariantCulture) + " - " + changeDescription.Reason.ToString(), 0);
+            OsLog.WriteDebugMessage("Session changed: " + changeDescription.SessionId.ToString(CultureInfo.InvariantCulture) + " - " + changeDescription.Reason.ToString(), Level.Info);
             base.OnSessionChange(changeDescription);
 
             SessionChangeType changeType = SessionChangeType.Unknown;
@@ -83,7 +83,7 @@ namespace Velneto.LorsaTix.ScannerService
 
         protected override bool OnPowerEvent(PowerBroadcastStatus powerStatus) {
 
-            OsLog.WriteDebugMessage( "power changed: " + powerStatus, 0);
+            OsLog.WriteDebugMessage( "power changed: " + powerStatus, Level.Info);
             base.OnPowerEvent(powerStatus);
             if (_backgroundprocess != null) {
                 if ( powerStatus == PowerBroadcastStatus.Suspend) {

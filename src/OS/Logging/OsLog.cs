@@ -54,12 +54,12 @@ namespace Velneto.LorsaTix.OS.Logging
          WriteMessage( "debug level: " + a_i32DebugLevel.ToString( CultureInfo.InvariantCulture ) );
       }
 
-      public static void WriteMessage( string a_strMessage, Level a_level = 0 )
+      public static void WriteMessage( string a_strMessage, Level a_level = Level.Info )
       {
          Write( a_strMessage, a_level, true, false );
       }
 
-      public static void WriteDebugMessage( string a_strMessage, Level a_level = 0 )
+      public static void WriteDebugMessage( string a_strMessage, Level a_level = Level.Info )
       {
          if( IsDebug() )
          {
@@ -67,7 +67,7 @@ namespace Velneto.LorsaTix.OS.Logging
          }
       }
 
-      public static void WriteDebugMessageAlways( string a_strMessage, Level a_level = 0 )
+      public static void WriteDebugMessageAlways( string a_strMessage, Level a_level = Level.Info )
       {
          Write( a_strMessage, a_level, true, false );
       }
@@ -142,20 +142,20 @@ namespace Velneto.LorsaTix.OS.Logging
 
       public void WriteMessage( string a_strMessage, bool a_blPrefix = true )
       {
-         OsLog.Write( a_strMessage, 0, a_blPrefix, m_blStarted );
+         OsLog.Write( a_strMessage, Level.Info, a_blPrefix, m_blStarted );
       }
 
       public void WriteDebugMessage( string a_strMessage )
       {
          if( OsLog.IsDebug() )
          {
-            OsLog.Write( a_strMessage, 0, true, m_blStarted );
+            OsLog.Write( a_strMessage, Level.Info, true, m_blStarted );
          }
       }
 
       public void WriteDebugMessageAlways( string a_strMessage, bool a_blPrefix = true )
       {
-         OsLog.Write( a_strMessage, 0, a_blPrefix, m_blStarted );
+         OsLog.Write( a_strMessage, Level.Info, a_blPrefix, m_blStarted );
       }
    }
 }

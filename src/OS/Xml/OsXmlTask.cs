@@ -99,8 +99,8 @@ namespace Velneto.LorsaTix.OS.Xml
                 }
                 catch (Exception exceptionXml)
                 {
-                    OsLog.WriteMessage( "Error parsing xml", 0 );
-                    OsLog.WriteMessage( exceptionXml.Message, 0 );
+                    OsLog.WriteMessage( "Error parsing xml", Level.Info );
+                    OsLog.WriteMessage( exceptionXml.Message, Level.Info );
                 }
                 // Null is returned both for empty input and for input that fails to parse.
                 return null;
@@ -159,7 +159,7 @@ namespace Velneto.LorsaTix.OS.Xml
                 }
                 catch
                 { }
-                OsLog.WriteMessage( (Value == null ? "null" : Value) + " must be a number", 0 );
+                OsLog.WriteMessage( (Value == null ? "null" : Value) + " must be a number", Level.Info );
                 return a_iDefault;
             }
 
@@ -171,7 +171,7 @@ namespace Velneto.LorsaTix.OS.Xml
                 }
                 catch
                 { }
-                OsLog.WriteMessage( (Value == null ? "null" : Value) + " must be a number", 0 );
+                OsLog.WriteMessage( (Value == null ? "null" : Value) + " must be a number", Level.Info );
                 return a_lDefault;
             }
 
@@ -189,7 +189,7 @@ namespace Velneto.LorsaTix.OS.Xml
                 {
                     return false;
                 }
-                OsLog.WriteMessage( (Name == null ? "null" : Name) + " must be on or off", 0 );
+                OsLog.WriteMessage( (Name == null ? "null" : Name) + " must be on or off", Level.Info );
                 return a_blDefault;
             }
 
@@ -201,7 +201,7 @@ namespace Velneto.LorsaTix.OS.Xml
             {
                 if (string.IsNullOrEmpty( Value ))
                 {
-                    OsLog.WriteDebugMessage( "No resolution value, so using default: " + a_iDefault, 0 );
+                    OsLog.WriteDebugMessage( "No resolution value, so using default: " + a_iDefault, Level.Info );
                     return a_iDefault;
                 }
                 if (Value.EndsWith( s_strDPI ))
@@ -216,7 +216,7 @@ namespace Velneto.LorsaTix.OS.Xml
                         return iResolution;
                     }
                 }
-                OsLog.WriteMessage( "Unexpected resolution: " + Value, 0 );
+                OsLog.WriteMessage( "Unexpected resolution: " + Value, Level.Info );
                 return a_iDefault;
             }
 
@@ -234,7 +234,7 @@ namespace Velneto.LorsaTix.OS.Xml
                 {
                     return false;
                 }
-                OsLog.WriteMessage( (Name == null ? "null" : Name) + " must be true or false", 0 );
+                OsLog.WriteMessage( (Name == null ? "null" : Name) + " must be true or false", Level.Info );
                 return a_blDefault;
             }
 
@@ -481,7 +481,7 @@ namespace Velneto.LorsaTix.OS.Xml
             }
             if (a_strXml == null)
             {
-                OsLog.WriteMessage( "Null argument: a_strXml", 0 );
+                OsLog.WriteMessage( "Null argument: a_strXml", Level.Info );
                 return false;
             }
 
@@ -498,8 +498,8 @@ namespace Velneto.LorsaTix.OS.Xml
             }
             catch (Exception exceptionXml)
             {
-                OsLog.WriteMessage( "Error parsing task", 0 );
-                OsLog.WriteMessage( exceptionXml.Message, 0 );
+                OsLog.WriteMessage( "Error parsing task", Level.Info );
+                OsLog.WriteMessage( exceptionXml.Message, Level.Info );
                 return false;
             }
             try
@@ -517,7 +517,7 @@ namespace Velneto.LorsaTix.OS.Xml
             // Negative ids are rejected the same as missing ones.
             if (TaskId < 0 || ReplyId < 0)
             {
-                OsLog.WriteMessage( "Task is missing or has invalid attributes.", 0 );
+                OsLog.WriteMessage( "Task is missing or has invalid attributes.", Level.Info );
                 ReplyId = INVALID_TASK_ID;
                 TaskId = INVALID_TASK_ID;
                 return false;
@@ -662,7 +662,7 @@ namespace Velneto.LorsaTix.OS.Xml
                     return Status.Uninstall;
             }
 
-            OsLog.WriteMessage( "bad status: " + a_strStatus, 0 );
+            OsLog.WriteMessage( "bad status: " + a_strStatus, Level.Info );
             return Status.Fail;
         }
 
