@@ -618,7 +618,7 @@ public class OsSocket
    // Receive(Byte[], Int32, Int32, SocketFlags, SocketError) - Timeout support
    public OsStatus.OsSts Read( byte[] a_abData, int a_i32Offset, int a_i32Size, ref int a_pi32Bytes, int a_i32Timeout )
    {
-      uint piori = 0;
+      uint u32Priority = 0;
       mq_attr queueAttr = new mq_attr();
       Timespec MsgTimeSpec = new Timespec();
 
@@ -767,7 +767,7 @@ public class OsSocket
                   // and the message size on the actual message needs to refresh every reads. otherwise, we can use the first snapshot of queue attribute.
                   int size = ( queueAttr.mq_msgsize > a_i32Size ? (int)queueAttr.mq_msgsize : a_i32Size );
                   buf = new byte[ size ];
-                  sts = mq_timedreceive( m_amqdt[ (int)OsSocketType.MessageQueueReadOnly ], buf, (uint)size, ref piori, ref MsgTimeSpec);
+                  sts = mq_timedreceive( m_amqdt[ (int)OsSocketType.MessageQueueReadOnly ], buf, (uint)size, ref u32Priority, ref MsgTimeSpec);
                }
                catch (System.Exception ex)
                {
@@ -832,9 +832,9 @@ public class OsSocket
             {
                int errorno = ex.NativeErrorCode;
             
-              // 10035 is the Winsock would-block code. It is logged and the call returns Success
-              // with a_pi32Bytes left as it was.
-              if (errorno.Equals(10035))
+              // Would-block is logged and the call returns Success with a_pi32Bytes left as it
+              // was.
+              if (errorno.Equals((int)SocketError.WouldBlock))
               {
                   // Socket is still connected, but the send would block
                   Logging.OsLog.WriteMessage("Still Connected, but the Send would block" );
@@ -881,13 +881,13 @@ public class OsSocket
             {
                long size;
 
-               if (a_i32Size - i <= (long)queueAttr.mq_msgsize)
+               if (a_i32Size - i <= queueAttr.mq_msgsize)
                {
                   size = a_i32Size - i;
                }
                else
                {
-                  size = (int)queueAttr.mq_msgsize;
+                  size = queueAttr.mq_msgsize;
                }
 
                try
@@ -948,7 +948,7 @@ public class OsSocket
       }
 
       {
-         OsStatus.OsSts osSts = m_aosringbuffer[ (int)a_ossockettype ].Connect( m_astrFilename[ (int)a_ossockettype ], a_ossockettype == OsSocketType.SharedMemoryWriteOnly ? true : false );
+         OsStatus.OsSts osSts = m_aosringbuffer[ (int)a_ossockettype ].Connect( m_astrFilename[ (int)a_ossockettype ], a_ossockettype == OsSocketType.SharedMemoryWriteOnly );
          if( osSts != OsStatus.OsSts.Success )
          {
         	 OsLog.WriteMessage("RingBuffer.Connect failed: " + osSts);
@@ -1331,8 +1331,8 @@ public class OsSocket
             {
                int errorno = ex.NativeErrorCode;
 
-               // 10035 is the Winsock would-block code, meaning the connection is still up.
-               if (errorno.Equals(10035))   
+               // Would-block means the connection is still up.
+               if (errorno.Equals((int)SocketError.WouldBlock))   
                {
                   Logging.OsLog.WriteMessage( "Still Connected, but the Send would block" );
                   isConnected = true;
@@ -1404,13 +1404,13 @@ public class OsSocket
             // 500,000,000, the sum carries: seconds go up by 2 and nanoseconds become 200,000,000.
             if( a_timespecResult.tv_nsec + i32TempNanoSec < 1000000000 )
             {
-               a_timespecResult.tv_sec += (uint)i32TempSec;
-               a_timespecResult.tv_nsec += (uint)i32TempNanoSec;
+               a_timespecResult.tv_sec += i32TempSec;
+               a_timespecResult.tv_nsec += i32TempNanoSec;
             }
             else
             {
-               a_timespecResult.tv_sec += (uint)(i32TempSec + 1);
-               a_timespecResult.tv_nsec = (uint)(a_timespecResult.tv_nsec + i32TempNanoSec - 1000000000);
+               a_timespecResult.tv_sec += i32TempSec + 1;
+               a_timespecResult.tv_nsec = a_timespecResult.tv_nsec + i32TempNanoSec - 1000000000;
             }
          }
       }
@@ -1442,13 +1442,13 @@ public class OsSocket
 
             if( a_timespecResult.tv_nsec + i32TempNanoSec < 1000000000 )
             {
-               a_timespecResult.tv_sec += (uint)i32TempSec;
-               a_timespecResult.tv_nsec += (uint)i32TempNanoSec;
+               a_timespecResult.tv_sec += i32TempSec;
+               a_timespecResult.tv_nsec += i32TempNanoSec;
             }
             else
             {
-               a_timespecResult.tv_sec += (uint)(i32TempSec + 1);
-               a_timespecResult.tv_nsec = (uint)(a_timespecResult.tv_nsec + i32TempNanoSec - 1000000000);
+               a_timespecResult.tv_sec += i32TempSec + 1;
+               a_timespecResult.tv_nsec = a_timespecResult.tv_nsec + i32TempNanoSec - 1000000000;
             }
          }
       }
