@@ -112,7 +112,7 @@ namespace Velneto.LorsaTix.ScannerService
             IncomingFrames = 21,
             OutgoingFrames = 22,
             ClientInfo = 23,
-            xSessionInfo = 24,
+            SessionInfo = 24,
             SessionInfoEx = 25,
             ConfigInfo = 26,
             ValidationInfo = 27,
@@ -627,7 +627,6 @@ namespace Velneto.LorsaTix.ScannerService
         static User GetActiveUserWindows(string logPrefix, string checkUserActive = null)
         {
             User user = null;
-            uint sessionId;
 
             var ptrStart = IntPtr.Zero;
             var cnt = 0;
@@ -635,7 +634,7 @@ namespace Velneto.LorsaTix.ScannerService
 
             try
             {
-                OsLog.WriteDebugMessage(logPrefix + "enter GetActiveUserWindows - WTSGetActiveConsoleSessionId: " + (sessionId = WTSGetActiveConsoleSessionId()).ToString(CultureInfo.InvariantCulture), Level.Info);
+                OsLog.WriteDebugMessage(logPrefix + "enter GetActiveUserWindows - WTSGetActiveConsoleSessionId: " + WTSGetActiveConsoleSessionId().ToString(CultureInfo.InvariantCulture), Level.Info);
 
                 if (WTSEnumerateSessionsW(IntPtr.Zero, 0, 1, ref ptrStart, ref cnt) == 0)
                 {
@@ -756,7 +755,7 @@ namespace Velneto.LorsaTix.ScannerService
                         if (bytesRead > 0)
                         {
                             user.State = (int)Marshal.PtrToStructure(ptr, typeof(int));
-                            user.Active = user.State == 0;
+                            user.Active = user.State == (int)WtsConnectState.Active;
                         }
                     }
                     catch
