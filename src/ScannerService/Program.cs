@@ -19,7 +19,7 @@ namespace Velneto.LorsaTix.ScannerService
         #region cmdline
         /// <summary>
         /// Normal is the starting value, and SetAction treats it as "no action chosen yet". None is
-        /// never assigned by the code shown.
+        /// never assigned.
         /// </summary>
         private static Action _action = Action.Normal;
         private static bool _doDelete = true;
@@ -308,7 +308,7 @@ namespace Velneto.LorsaTix.ScannerService
 
                 OsLog.WriteDebugMessageAlways( "Relaunch" );
 
-                string names = OsFile.PathSet(ProcessFileName);
+                string fileName = OsFile.PathSet(ProcessFileName);
                 // The child is told to wait for the file with -uw and gets the same -wf, -ws and -nd
                 // values, so it waits and then uninstalls or restarts by itself. The file path is
                 // wrapped in quotes so a path with spaces stays one argument.
@@ -317,8 +317,8 @@ namespace Velneto.LorsaTix.ScannerService
                                + ( _doDelete ? "" : " -nd" );
                 using ( Process processToWaitOn = new Process() )
                 {
-                    processToWaitOn.StartInfo = new ProcessStartInfo( names, command );
-                    OsLog.WriteDebugMessage("run ourselves: " + names + " " + command);
+                    processToWaitOn.StartInfo = new ProcessStartInfo( fileName, command );
+                    OsLog.WriteDebugMessage("run ourselves: " + fileName + " " + command);
                     try{
                         // A successful start returns at once without waiting, so this process can
                         // exit while the child keeps waiting for the file. If the start fails, the
@@ -587,7 +587,8 @@ namespace Velneto.LorsaTix.ScannerService
                             }
 
                             // The return value is ignored here. The call is made for its effects
-                            // before install; what those effects are is not shown.
+                            // before install: the device module is asked for its status, and an
+                            // uninstall answer is acted on.
                             BackgroundProcess.StillNeeded();
 
                             bool wantDesktop = (_action == Action.Install || _action == Action.OnlyInstall);
@@ -673,7 +674,7 @@ namespace Velneto.LorsaTix.ScannerService
             {
                 bool needRetry = false;
                 string commonPath = Path.Combine(OsCfg.GetLegacyRootCommonDirectory(), "lastuser.txt");
-                byte[] sUser = Encoding.UTF8.GetBytes(Environment.UserName);
+                byte[] userBytes = Encoding.UTF8.GetBytes(Environment.UserName);
                 int retries = 0;
                 // There are at most three attempts with one second between them, and a sleep
                 // follows the last failure too. After the loop, retries equals 3 only when every
@@ -683,7 +684,7 @@ namespace Velneto.LorsaTix.ScannerService
                     needRetry = false;
                     try
                     {
-                        File.WriteAllBytes(commonPath, sUser);
+                        File.WriteAllBytes(commonPath, userBytes);
                     }
                     catch
                     {

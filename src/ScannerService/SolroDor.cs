@@ -106,7 +106,7 @@ namespace Velneto.LorsaTix.ScannerService
         }
 
         void BackgroundComplete() {
-            Velneto.LorsaTix.OS.Logging.OsLog.Console.WriteDebugMessageAlways("background completed - issue stop", false);
+            OsLog.Console.WriteDebugMessageAlways("background completed - issue stop", false);
             // Stop runs OnStop, which stops the background work and clears the field.
             this.Stop();
             // Mono's ServiceBase.Stop only runs OnStop; its service host ends on SIGTERM.
